@@ -4,6 +4,8 @@ internal static class HelperSettings
 {
     private const string RegistryPath = @"Software\Dalnelio\Lorvevel Helper";
     private const string AllowSystemActionsValue = "AllowSystemActions";
+    private const string RunPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string StartAtLoginValue = "Lorvevel Helper";
     public static bool LoadAllowSystemActions()
     {
         try
@@ -25,6 +27,38 @@ internal static class HelperSettings
         }
         catch
         {
+        }
+    }
+    public static bool LoadStartAtLogin()
+    {
+        try
+        {
+            using RegistryKey? key = Registry.CurrentUser.OpenSubKey(RunPath);
+            return key?.GetValue(StartAtLoginValue) is string;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+    public static bool SaveStartAtLogin(bool enabled)
+    {
+        try
+        {
+            using RegistryKey key = Registry.CurrentUser.CreateSubKey(RunPath);
+            if (enabled)
+            {
+                key.SetValue(StartAtLoginValue, $"\"{Environment.ProcessPath}\"");
+            }
+            else
+            {
+                key.DeleteValue(StartAtLoginValue, false);
+            }
+            return true;
+        }
+        catch
+        {
+            return false;
         }
     }
 }

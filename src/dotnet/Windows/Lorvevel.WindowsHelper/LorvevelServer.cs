@@ -152,11 +152,7 @@ internal sealed class LorvevelServer : IDisposable
                         ? ProtocolMessages.Rejected(Localizer.Get("softwareUnauthenticated"))
                         : ProtocolMessages.SoftwareList(softwareCommand.Action,
                             Process.GetProcesses()
-                            .Where(process =>
-                            {
-                                try { return process.MainWindowHandle != IntPtr.Zero && !process.ProcessName.StartsWith("Lorvevel", StringComparison.OrdinalIgnoreCase); }
-                                catch { return false; }
-                            })
+                            .Where(SystemActionExecutor.IsApp)
                             .Select(process => new { id = process.Id.ToString(), name = process.ProcessName })
                             .DistinctBy(item => item.id).OrderBy(item => item.name).Cast<object>().ToArray());
                     await WriteFrameAsync(stream, ProtocolMessages.Secure(envelope.ClientId, Seal(response, secret)), token);

@@ -1,0 +1,44 @@
+using System.Text.Json;
+namespace Lorvevel.WindowsHelper;
+internal sealed class PairingStore
+{
+    private readonly object gate = new();
+    private static string FilePath => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalnelio", "Lorvevel Helper", "pairings.json");
+    public byte[]? Get(string clientId)
+    {
+        lock (gate)
+        {
+            return Load().TryGetValue(clientId, out string? secret) ? Convert.FromBase64String(secret) : null;
+        }
+    }
+    public bool Set(string clientId, byte[] secret)
+    {
+        lock (gate)
+        {
+            try
+            {
+                var pairings = Load();
+                pairings[clientId] = Convert.ToBase64String(secret);
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(pairings));
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+    private static Dictionary<string, string> Load()
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) ?? new();
+        }
+        catch
+        {
+            return new();
+        }
+    }
+}
