@@ -1,6 +1,5 @@
 // Stand-in for the Lorvevel phone app: one command a run against the helper found over mDNS, every reply
 // frame printed opened. The clientID and the paired secret are kept in lorvevel-phone.json in the current folder.
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Lorvevel.PhoneClient;
 

@@ -3,13 +3,14 @@ namespace Lorvevel.WindowsHelper;
 internal sealed class PairingStore
 {
     private readonly object gate = new();
+    private readonly Dictionary<string, string> pairings = Load();
     private static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalnelio", "Lorvevel Helper", "pairings.json");
     public byte[]? Get(string clientId)
     {
         lock (gate)
         {
-            return Load().TryGetValue(clientId, out string? secret) ? Convert.FromBase64String(secret) : null;
+            return pairings.TryGetValue(clientId, out string? secret) ? Convert.FromBase64String(secret) : null;
         }
     }
     public bool Set(string clientId, byte[] secret)
@@ -18,10 +19,10 @@ internal sealed class PairingStore
         {
             try
             {
-                var pairings = Load();
-                pairings[clientId] = Convert.ToBase64String(secret);
+                var value = Convert.ToBase64String(secret);
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                File.WriteAllText(FilePath, JsonSerializer.Serialize(pairings));
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(new Dictionary<string, string>(pairings) { [clientId] = value }));
+                pairings[clientId] = value;
                 return true;
             }
             catch
